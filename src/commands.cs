@@ -201,7 +201,7 @@ namespace ReportOnConfigVars
                         if (iFolderNo > 0)
                         {
                             String sFileName = System.IO.Path.GetFileName(sPath);
-                            int iDocNum = PWWrapper.aaApi_SelectDocumentsByNameProp(iFolderNo, sPath, null, null, null);
+                            int iDocNum = PWWrapper.aaApi_SelectDocumentsByNameProp(iFolderNo, sFileName, null, null, null);
                             // The parent folder counts as valid only if a document by that name
                             // exists in it; otherwise the path is reported as unresolved.
                             if (iDocNum < 1)
