@@ -184,12 +184,13 @@ namespace Bentley.Interop.MicroStationDGN
             int level = 0;
             foreach (string line in File.ReadAllLines(path).Select(l => l.Trim()))
             {
-                int found, equals = line.IndexOf('=');
+                int found = 0, equals = line.IndexOf('=');
                 string name = line.StartsWith("%lock ") ? line.Substring(6).Trim() : null;
+                string value = name != null ? Find(name, out found) : null;
                 if (line.StartsWith("%level "))
                     level = int.Parse(line.Substring(7));
-                else if (name != null && Find(name, out found) != null)
-                    cfgvar_define(name, Find(name, out found), found, true);
+                else if (value != null)
+                    cfgvar_define(name, value, found, true);
                 else if (!line.StartsWith("#") && equals > 0)
                     cfgvar_define(line.Substring(0, equals).Trim(), line.Substring(equals + 1).Trim(), level, false);
             }
