@@ -134,7 +134,7 @@ namespace ReportOnConfigVars
 
         public static void PWCommand(string unparsed)
         {
-            Bentley.Interop.MicroStationDGN.Application app = (Bentley.Interop.MicroStationDGN.Application)Bentley.MicroStation.InteropServices.Utilities.ComApp;
+            Bentley.Interop.MicroStationDGN.Application app = Bentley.MicroStation.InteropServices.Utilities.ComApp;
 
             Int32 projectNo = 0;
             Int32 docNo = 0;
