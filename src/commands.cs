@@ -100,7 +100,6 @@ namespace ReportOnConfigVars
         public static bool mcmMain_GetDocumentIdByFilePath(System.String sFileName, Int32 iValidateWithChkl, ref Int32 iProjectNo, ref Int32 iDocumentNo)
         {
             bool bRetVal = false;
-            System.Guid[] g = new System.Guid[1];
             Int32 iNumGuids = 0;
 
             try
@@ -108,7 +107,7 @@ namespace ReportOnConfigVars
                 System.IntPtr docGuids = System.IntPtr.Zero;
                 // Only an exact single match is used; zero or several GUIDs for the file leave the
                 // project and document numbers unchanged and the result false.
-                Int32 iRetVal = aaApi_GetGuidsFromFileName(ref docGuids, ref iNumGuids, sFileName, iValidateWithChkl);
+                aaApi_GetGuidsFromFileName(ref docGuids, ref iNumGuids, sFileName, iValidateWithChkl);
                 if (iNumGuids == 1)
                 {                   
                     // The first GUID is read from the returned buffer, which holds exactly one
@@ -269,8 +268,6 @@ namespace ReportOnConfigVars
             int index = 0;
             bool bIsLocked = false;
             int level = 0;
-            System.Text.StringBuilder sbReportRows = new StringBuilder();
-            System.Text.StringBuilder sbExpandedValue = new StringBuilder();
 
             System.IntPtr name = System.IntPtr.Zero;
             System.IntPtr value = System.IntPtr.Zero;
